@@ -1,0 +1,45 @@
+using AGXUnity.Model;
+using AGXUnity.Utils;
+using UnityEngine;
+
+public class ShovelParticlesDetector : AGXParticlesDetector
+{
+    public DeformableTerrainShovel shovel;
+
+    private float prevParticlesInShovel; //Its a method value to not set initial particles at 0
+    private float particlesInShovel;
+    
+    //For debug particles in Bucked PI
+    public AGXUnity.RigidBody bucketRB;
+
+    private void Start()
+    {
+        Initialize();
+    }
+
+    public override void Initialize()
+    {
+        prevParticlesInShovel = 0;
+    }
+
+    void Update()
+    {
+        if (terrain && shovel)
+        {
+            agxTerrain.Shovel nativeShovel = shovel.Native;
+
+            if (terrain.Native.getToolCollection(nativeShovel) == null) {
+                return;
+            }
+
+            particlesInShovel = terrain.GetParticles().size();
+
+            if (prevParticlesInShovel != particlesInShovel)
+            {
+                CallOnMassVariation(particlesInShovel);
+            }
+
+            prevParticlesInShovel = particlesInShovel;
+        }
+    }
+}
