@@ -32,7 +32,7 @@ public class MultipleShovelLoad : MonoBehaviour {
 		agxTerrain.TerrainToolCollection my1 = terrain1.Native.getToolCollection(shoventity);
 		p1 = my1.getSoilParticleAggregate().getInnerBodyParticles().Count;
 		
-		agxTerrain.TerrainToolCollection my2 = terrain1.Native.getToolCollection(shoventity);
+		agxTerrain.TerrainToolCollection my2 = terrain2.Native.getToolCollection(shoventity);
 		p2 = my2.getSoilParticleAggregate().getInnerBodyParticles().Count;
 		
 
