@@ -26,7 +26,3 @@ namespace VehicleDynamics.EventBasedModel
 namespace VehicleDynamics.Workflow
 {
 }
-
-namespace VehicleFactory
-{
-}

@@ -88,3 +88,20 @@ public static class CreatorTemplates
         descriptorObject.SetActive(true);
     }
 }
+
+namespace TrainingManager
+{
+    /// <summary>
+    /// The exercise file: the assets that the training manager places in the scene.
+    /// </summary>
+    public class ExerciseConfiguration : IExerciseConfiguration
+    {
+        public ExerciseTemplate ExerciseTemplate { get; set; }
+
+        public static ExerciseConfiguration Load(string path)
+        {
+            return System.Text.Json.JsonSerializer.Deserialize<ExerciseConfiguration>(System.IO.File.ReadAllText(path),
+                new System.Text.Json.JsonSerializerOptions { IncludeFields = true });
+        }
+    }
+}

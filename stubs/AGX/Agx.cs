@@ -222,9 +222,8 @@ namespace agxSDK
         private readonly HashSet<object> contents = new HashSet<object>();
 
         public agxCollide.Space getSpace() => space;
-        public bool add(agxPowerLine.PowerLine powerLine) => contents.Add(powerLine);
-        public bool add(agx.Constraint constraint) => contents.Add(constraint);
-        public bool remove(agxPowerLine.PowerLine powerLine) => contents.Remove(powerLine);
+        public bool add(object item) => contents.Add(item);
+        public bool remove(object item) => contents.Remove(item);
         public bool contains(object item) => contents.Contains(item);
     }
 }

@@ -155,6 +155,7 @@ namespace AGXUnity.Model
             int resolution = TerrainData.heightmapResolution;
             float[,] heights = TerrainData.GetHeights(0, 0, resolution, resolution);
             native = new agxTerrain.Terrain(resolution);
+            Simulation.Instance.Native.add(native);
             initialHeights = new double[resolution, resolution];
             for (int x = 0; x < resolution; x++)
             {

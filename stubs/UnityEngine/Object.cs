@@ -351,13 +351,21 @@ namespace UnityEngine
             foreach (MonoBehaviour behaviour in Behaviours(scene).Where(b => !b.started))
             {
                 behaviour.started = true;
-                behaviour.Method("Start")?.Invoke(behaviour, null);
+                Send(behaviour, "Start");
             }
             Call(scene, "FixedUpdate");
             Call(scene, "Update");
             foreach (Coroutine coroutine in running)
             {
-                coroutine.Advance();
+                try
+                {
+                    coroutine.Advance();
+                }
+                catch (Exception exception)
+                {
+                    coroutine.done = true;
+                    Debug.LogError(exception);
+                }
             }
             scene.coroutines.RemoveAll(c => c.done);
         }
@@ -366,7 +374,34 @@ namespace UnityEngine
         {
             foreach (MonoBehaviour behaviour in Behaviours(scene).Where(b => b.started))
             {
+                Send(behaviour, message);
+            }
+        }
+
+        /// <summary>
+        /// Closes a scene as Unity unloads it: OnDestroy on every behaviour.
+        /// </summary>
+        public static void Close(Scene scene)
+        {
+            SceneManager.SetActiveScene(scene);
+            foreach (MonoBehaviour behaviour in scene.AllObjects().SelectMany(go => go.components.OfType<MonoBehaviour>()).ToList())
+            {
+                Send(behaviour, "OnDestroy");
+            }
+            scene.roots.Clear();
+            scene.coroutines.Clear();
+        }
+
+        // As Unity, an exception in one behaviour's message is logged and the others still run.
+        private static void Send(MonoBehaviour behaviour, string message)
+        {
+            try
+            {
                 behaviour.Method(message)?.Invoke(behaviour, null);
+            }
+            catch (TargetInvocationException exception)
+            {
+                Debug.LogError(exception.InnerException);
             }
         }
 

@@ -33,6 +33,11 @@ namespace Zenject
             bindings[typeof(T)] = instance;
         }
 
+        public T Resolve<T>()
+        {
+            return (T)Resolve(typeof(T), false, typeof(T).Name);
+        }
+
         public T Instantiate<T>()
         {
             T instance = Activator.CreateInstance<T>();

@@ -1,0 +1,40 @@
+// Runs the operator's station (Simulator) and the instructor's station (Instructor) in one process,
+// connected over the in-process UNet stand-in, and prints what the project's code computed.
+using System;
+using System.Linq;
+using AGXUnity.Model;
+using TellaDor.Services.Algoryx;
+using UnityEngine;
+
+public static class Program
+{
+    public static void Main()
+    {
+        (Station simulator, Station instructor) = ExampleScenes.BuildConnectedStations();
+        DeformableTerrain terrain = simulator.Terrain;
+
+        Console.WriteLine("== Simulator station ==");
+        Console.WriteLine($"service ready: {simulator.TerrainService.IsServiceReady}");
+        Console.WriteLine($"terrain: particle size {terrain.GetProperties().SoilParticleSizeScaling}, create particles {terrain.GetProperties().CreateParticles}, " +
+            $"material {terrain.TerrainMaterial?.name}, compaction {terrain.Native.Compaction}");
+        ShovelParameters shovel = simulator.Vehicle.GetComponent<ShovelDescriptor>().shovels[0];
+        Console.WriteLine($"shovel on terrain: {terrain.Native.getToolCollection(shovel.deformableTerrainShovel.Native) != null}, sand amount shown: {shovel.SandAmountGO.activeSelf}");
+        Console.WriteLine($"instructor body registered: {simulator.Service<IAlgoryxCollisionsService>() is AlgoryxCollisionsService collisions && collisions.DynamicBodies.Keys.Any(rb => rb.gameObject == simulator.OtherVehicle)}");
+
+        Console.WriteLine("== Terrain kept in step ==");
+        simulator.Dig(10, 12, 4, 0.3);
+        simulator.Frames();
+        instructor.Frames();
+        Console.WriteLine($"operator cell (22, 20): {simulator.Height(22, 20):F4}, instructor: {instructor.Height(22, 20):F4}");
+
+        Console.WriteLine("== Replay station ==");
+        Station replay = ExampleScenes.BuildReplay();
+        replay.Frames(2);
+        ShovelParameters replayShovel = replay.OtherVehicle.GetComponent<ShovelDescriptor>().shovels[0];
+        Console.WriteLine($"replay shovel on terrain: {replay.Terrain.Native.getToolCollection(replayShovel.deformableTerrainShovel.Native) != null}");
+
+        Console.WriteLine("== The exercise ends ==");
+        FrameRunner.Close(instructor.Scene);
+        FrameRunner.Close(simulator.Scene);
+    }
+}
