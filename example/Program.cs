@@ -5,6 +5,7 @@ using System.Linq;
 using AGXUnity.Model;
 using TellaDor.Services.Algoryx;
 using UnityEngine;
+using UnityEngine.SceneManagement;
 
 public static class Program
 {
@@ -26,6 +27,17 @@ public static class Program
         simulator.Frames();
         instructor.Frames();
         Console.WriteLine($"operator cell (22, 20): {simulator.Height(22, 20):F4}, instructor: {instructor.Height(22, 20):F4}");
+
+        Console.WriteLine("== Terrain reset ==");
+        SceneManager.SetActiveScene(simulator.Scene);
+        simulator.Vehicle.transform.position = new Vector3(16, 2, 16);
+        simulator.TerrainService.TerrainManager.ResetDeformableTerrainHeights(1);
+        Console.WriteLine($"vehicle on the terrain: operator cell (22, 20) still {simulator.Height(22, 20):F4}");
+        simulator.Vehicle.transform.position = new Vector3(-20, 2, 10);
+        simulator.TerrainService.TerrainManager.ResetDeformableTerrainHeights(1);
+        simulator.Frames();
+        instructor.Frames();
+        Console.WriteLine($"vehicle off the terrain: operator cell (22, 20) {simulator.Height(22, 20):F4}, instructor: {instructor.Height(22, 20):F4}");
 
         Console.WriteLine("== Replay station ==");
         Station replay = ExampleScenes.BuildReplay();

@@ -8,20 +8,24 @@ using Xunit;
 
 public class StartTests
 {
-    public static string CaptureErrors(Action action)
+    /// <summary>What the action logs, to the console's output and error.</summary>
+    public static string CaptureLog(Action action)
     {
-        StringWriter errors = new StringWriter();
-        TextWriter previous = Console.Error;
-        Console.SetError(errors);
+        StringWriter log = new StringWriter();
+        TextWriter output = Console.Out;
+        TextWriter error = Console.Error;
+        Console.SetOut(log);
+        Console.SetError(log);
         try
         {
             action();
         }
         finally
         {
-            Console.SetError(previous);
+            Console.SetOut(output);
+            Console.SetError(error);
         }
-        return errors.ToString();
+        return log.ToString();
     }
 
     private static bool Registered(Station station, GameObject vehicle) =>
@@ -92,7 +96,7 @@ public class StartTests
         System.Random random = new System.Random(3);
         ExampleScenes.SetSerialized(simulator.TerrainService, "verticesMaxByteSize", 2000);
         simulator.Frames(10);
-        string errors = CaptureErrors(() =>
+        string errors = CaptureLog(() =>
         {
             for (int x = 0; x < ExampleScenes.Resolution; x++)
             {
@@ -124,7 +128,7 @@ public class StartTests
         Station simulator = ExampleScenes.BuildSimulator();
         var second = simulator.TerrainService.gameObject.AddComponent<TellaDor.Services.DeformableTerrains.DeformableTerrainAGXService>();
 
-        string errors = CaptureErrors(() => simulator.Frames(2));
+        string errors = CaptureLog(() => simulator.Frames(2));
 
         Assert.True(simulator.TerrainService.IsServiceReady);
         Assert.False(second.IsServiceReady);
