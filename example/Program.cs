@@ -3,6 +3,7 @@
 using System;
 using System.Linq;
 using AGXUnity.Model;
+using TellaDor.Services;
 using TellaDor.Services.Algoryx;
 using UnityEngine;
 using UnityEngine.SceneManagement;
@@ -21,6 +22,14 @@ public static class Program
         ShovelParameters shovel = simulator.Vehicle.GetComponent<ShovelDescriptor>().shovels[0];
         Console.WriteLine($"shovel on terrain: {terrain.Native.getToolCollection(shovel.deformableTerrainShovel.Native) != null}, sand amount shown: {shovel.SandAmountGO.activeSelf}");
         Console.WriteLine($"instructor body registered: {simulator.Service<IAlgoryxCollisionsService>() is AlgoryxCollisionsService collisions && collisions.DynamicBodies.Keys.Any(rb => rb.gameObject == simulator.OtherVehicle)}");
+
+        Console.WriteLine("== Exercise assets ==");
+        foreach (GameObject asset in ((TrainingManagerService)simulator.Service<ITrainingManagerService>()).SmartObjects.Select(s => s.ParentObject))
+        {
+            agx.Body body = asset.GetComponent<AGXUnity.RigidBody>()?.Native;
+            Console.WriteLine($"{asset.name}: active {asset.activeSelf}, scale {asset.transform.localScale}, " +
+                (body == null ? "no body" : $"body at ({body.Position.x}, {body.Position.y}, {body.Position.z})"));
+        }
 
         Console.WriteLine("== Terrain kept in step ==");
         simulator.Dig(10, 12, 4, 0.3);
