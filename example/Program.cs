@@ -48,6 +48,21 @@ public static class Program
         instructor.Frames();
         Console.WriteLine($"vehicle off the terrain: operator cell (22, 20) {simulator.Height(22, 20):F4}, instructor: {instructor.Height(22, 20):F4}");
 
+        Console.WriteLine("== Shovel load ==");
+        ShovelManager shovelManager = simulator.Vehicle.GetComponent<ShovelManager>();
+        ShovelParameters copy = instructor.Shovel;
+        for (int load = 0; load < 4; load++)
+        {
+            simulator.FillShovel(30);
+            Step(simulator, instructor, 2);
+            Console.WriteLine($"operator: {shovelManager.GetCurrentNumOfParticles()} particles, {shovelManager.GetCurrentLoad()} kg, {shovelManager.GetOptimalLoadPercent():F0} %; " +
+                $"instructor's mound: {Array.FindIndex(copy.sandMounds, mound => mound.activeSelf)}");
+        }
+        simulator.EmptyShovel(50);
+        Step(simulator, instructor, 3);
+        Console.WriteLine($"operator unloads to {shovelManager.GetCurrentNumOfParticles()} particles: downloading {simulator.Shovel.isDownloadingLoad}; " +
+            $"instructor's mound {Array.FindIndex(copy.sandMounds, mound => mound.activeSelf)}, emptying emitted {copy.emptying.EmittedParticles}");
+
         Console.WriteLine("== Replay station ==");
         Station replay = ExampleScenes.BuildReplay();
         replay.Frames(2);
@@ -57,5 +72,14 @@ public static class Program
         Console.WriteLine("== The exercise ends ==");
         FrameRunner.Close(instructor.Scene);
         FrameRunner.Close(simulator.Scene);
+    }
+
+    private static void Step(Station simulator, Station instructor, int frames)
+    {
+        for (int i = 0; i < frames; i++)
+        {
+            simulator.Frames();
+            instructor.Frames();
+        }
     }
 }

@@ -3,8 +3,10 @@ using AGXUnity.Model;
 using TellaDor.Configuration;
 using TellaDor.Services;
 using TellaDor.Services.Network;
+using TellaDor.Services.Network.Messages;
 using TellaDor.SimulatorModes;
 using UnityEngine;
+using Zenject;
 
 public class BucketManager : MonoBehaviour
 {
@@ -82,11 +84,44 @@ public class UnloadZoneContainer : MonoBehaviour
 }
 
 /// <summary>
-/// Sends the operator's shovel load to the instructor.
+/// Keeps the instructor's copy of the operator's vehicle showing the operator's shovel load.
 /// </summary>
 public class LoadManagerSync : MonoBehaviour
 {
+    private INetworkMessageService netService;
+    private Mode simMode;
+    private float lastSentLoad;
+
+    [Inject]
+    private void Resolve(INetworkMessageService networkMessageService, ISimulatorModes simulatorModes)
+    {
+        netService = networkMessageService;
+        simMode = simulatorModes.Mode;
+        if (simMode == Mode.Instructor)
+        {
+            netService.RegisterClientMessageHandler<LoadSyncNetMessage>(NetMessageType.SHOVEL_LOAD_SYNC, OnLoadSync);
+        }
+    }
+
+    private ShovelManager ShovelManager => GetComponentInChildren<ShovelManager>();
+
+    private void Update()
+    {
+        if (netService != null && simMode == Mode.Simulator && ShovelManager.IsInitialized() && ShovelManager.LoadValueNormalized != lastSentLoad)
+        {
+            ForceSendLoadSync();
+        }
+    }
+
     public void ForceSendLoadSync()
     {
+        lastSentLoad = ShovelManager.LoadValueNormalized;
+        netService.ServerSendMessageToAll(NetMessageType.SHOVEL_LOAD_SYNC, new LoadSyncNetMessage { load = lastSentLoad, shovelId = ShovelManager.GetParamID() });
+    }
+
+    private void OnLoadSync(BaseNetMessage message)
+    {
+        LoadSyncNetMessage loadSync = (LoadSyncNetMessage)message;
+        ShovelManager.SetLoadPercentage(loadSync.load, loadSync.shovelId);
     }
 }

@@ -10,7 +10,8 @@ namespace TellaDor.Services.Network
 		DEFORMABLEMESH_INITIALSTATUS,
 		DEFORMABLEMESH_TILEMODIFIED,
 		DEFORMABLEMESH_TERRAINRESET,
-		MASS_VARIATION
+		MASS_VARIATION,
+		SHOVEL_LOAD_SYNC
 	}
 
 	/// <summary>
@@ -28,6 +29,7 @@ namespace TellaDor.Services.Network
 		void UnRegisterServerMessageHandler(NetMessageType type);
 		void RegisterServerBroadcastOthers<T>(NetMessageType type) where T : BaseNetMessage, new();
 		void ServerSendMessageToClient(NetworkConnection connection, NetMessageType type, BaseNetMessage message);
+		void ServerSendMessageToAll(NetMessageType type, BaseNetMessage message);
 		NetworkMessageID RegisterClientMessageHandler<T>(NetMessageType type, Action<BaseNetMessage> handler) where T : BaseNetMessage, new();
 		void UnRegisterClientMessageHandler(NetworkMessageID id);
 		void ClientSendMessageToServer(NetMessageType type, BaseNetMessage message);

@@ -66,6 +66,14 @@ namespace TellaDor.Services.Network
 			connection.Send((short)type, message);
 		}
 
+		public void ServerSendMessageToAll(NetMessageType type, BaseNetMessage message)
+		{
+			foreach (NetworkConnection connection in server?.connections ?? new NetworkConnection[0])
+			{
+				connection.Send((short)type, message);
+			}
+		}
+
 		public NetworkMessageID RegisterClientMessageHandler<T>(NetMessageType type, Action<BaseNetMessage> handler) where T : BaseNetMessage, new()
 		{
 			NetworkMessageID id = new NetworkMessageID { Type = type, Handler = handler };

@@ -57,6 +57,12 @@ namespace TellaDor.Services.Network.Messages
 		}
 	}
 
+	public class LoadSyncNetMessage : BaseNetMessage
+	{
+		public float load;
+		public int shovelId;
+	}
+
 	public class AGXTerrainStatusData
 	{
 		public int terrainId;
