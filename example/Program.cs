@@ -21,7 +21,8 @@ public static class Program
             $"material {terrain.TerrainMaterial?.name}, compaction {terrain.Native.Compaction}");
         ShovelParameters shovel = simulator.Vehicle.GetComponent<ShovelDescriptor>().shovels[0];
         Console.WriteLine($"shovel on terrain: {terrain.Native.getToolCollection(shovel.deformableTerrainShovel.Native) != null}, sand amount shown: {shovel.SandAmountGO.activeSelf}");
-        Console.WriteLine($"instructor body registered: {simulator.Service<IAlgoryxCollisionsService>() is AlgoryxCollisionsService collisions && collisions.DynamicBodies.Keys.Any(rb => rb.gameObject == simulator.OtherVehicle)}");
+        AlgoryxCollisionsService collisions = (AlgoryxCollisionsService)simulator.Service<IAlgoryxCollisionsService>();
+        Console.WriteLine($"instructor body registered: {collisions.DynamicBodies.Keys.Any(rb => rb.gameObject == simulator.OtherVehicle)}");
 
         Console.WriteLine("== Exercise assets ==");
         foreach (GameObject asset in ((TrainingManagerService)simulator.Service<ITrainingManagerService>()).SmartObjects.Select(s => s.ParentObject))
@@ -72,6 +73,27 @@ public static class Program
         Console.WriteLine("== The exercise ends ==");
         FrameRunner.Close(instructor.Scene);
         FrameRunner.Close(simulator.Scene);
+        Console.WriteLine($"instructor body registered: {collisions.DynamicBodies.Keys.Any(rb => rb.gameObject == simulator.OtherVehicle)}");
+
+        Console.WriteLine("== Dozer ==");
+        Station dozer = ExampleScenes.BuildDozer();
+        dozer.Frames(2);
+        DozerDriveTrain driveTrain = dozer.Vehicle.GetComponent<DozerDriveTrain>();
+        driveTrain.StartEngine(true);
+        driveTrain.NormalizedThrotle = 0.8f;
+        dozer.Vehicle.GetComponent<AGXUnity.RigidBody>().LinearVelocity = new Vector3(0, 0, 2.5f);
+        foreach ((VehicleDynamics.XEGearBox.LeverGears lever, float sideways) in new[] { (VehicleDynamics.XEGearBox.LeverGears.F, 0f),
+            (VehicleDynamics.XEGearBox.LeverGears.F, 0.7f), (VehicleDynamics.XEGearBox.LeverGears.R, 0f), (VehicleDynamics.XEGearBox.LeverGears.N, 0f) })
+        {
+            dozer.Vehicle.GetComponent<VehicleDynamics.DozerGearBox>().leverGear = lever;
+            driveTrain.NormalizedSidewaysInput = sideways;
+            dozer.Frames(10);
+            agx.Hinge brake = ExampleScenes.GetSerialized<agx.Hinge[]>(driveTrain, "_lefttBrakeHinges")[0];
+            Console.WriteLine($"{lever} sideways {sideways}: tracks {driveTrain.LeftTrackInput}/{driveTrain.RightTrackInput}, " +
+                $"clutches {ExampleScenes.GetSerialized<bool>(driveTrain, "_leftClutchBool")}/{ExampleScenes.GetSerialized<bool>(driveTrain, "_rightClutchBool")}, " +
+                $"brake force {brake.getMotor1D().ForceRange.upper}, RPM {ExampleScenes.GetSerialized<float>(driveTrain, "customRPM"):F0}, " +
+                $"speed {driveTrain.GetCurrentSpeed()} km/h, forward {driveTrain.IsGoingForward()}");
+        }
     }
 
     private static void Step(Station simulator, Station instructor, int frames)

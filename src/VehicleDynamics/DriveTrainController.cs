@@ -16,8 +16,6 @@ namespace VehicleDynamics.AGX
         protected float desiredRPM;
         protected float customRPM;
 
-        public float CustomRPM => customRPM;
-
         protected virtual bool Initialize()
         {
             return true;
