@@ -55,12 +55,12 @@ public static class Program
         for (int load = 0; load < 4; load++)
         {
             simulator.FillShovel(30);
-            Step(simulator, instructor, 2);
+            ExampleScenes.Step(simulator, instructor, 2);
             Console.WriteLine($"operator: {shovelManager.GetCurrentNumOfParticles()} particles, {shovelManager.GetCurrentLoad()} kg, {shovelManager.GetOptimalLoadPercent():F0} %; " +
                 $"instructor's mound: {Array.FindIndex(copy.sandMounds, mound => mound.activeSelf)}");
         }
         simulator.EmptyShovel(50);
-        Step(simulator, instructor, 3);
+        ExampleScenes.Step(simulator, instructor, 3);
         Console.WriteLine($"operator unloads to {shovelManager.GetCurrentNumOfParticles()} particles: downloading {simulator.Shovel.isDownloadingLoad}; " +
             $"instructor's mound {Array.FindIndex(copy.sandMounds, mound => mound.activeSelf)}, emptying emitted {copy.emptying.EmittedParticles}");
 
@@ -93,15 +93,6 @@ public static class Program
                 $"clutches {ExampleScenes.GetSerialized<bool>(driveTrain, "_leftClutchBool")}/{ExampleScenes.GetSerialized<bool>(driveTrain, "_rightClutchBool")}, " +
                 $"brake force {brake.getMotor1D().ForceRange.upper}, RPM {ExampleScenes.GetSerialized<float>(driveTrain, "customRPM"):F0}, " +
                 $"speed {driveTrain.GetCurrentSpeed()} km/h, forward {driveTrain.IsGoingForward()}");
-        }
-    }
-
-    private static void Step(Station simulator, Station instructor, int frames)
-    {
-        for (int i = 0; i < frames; i++)
-        {
-            simulator.Frames();
-            instructor.Frames();
         }
     }
 }

@@ -95,30 +95,22 @@ public class ShovelLoadTests
         List<float> masses = new List<float>();
         instructor.Service<INetworkMessageService>().RegisterClientMessageHandler<FloatNetMessage>(NetMessageType.MASS_VARIATION, m => masses.Add(((FloatNetMessage)m).value));
         ShovelParameters copy = instructor.Shovel;
-        void Step(int frames = 1)
-        {
-            for (int i = 0; i < frames; i++)
-            {
-                simulator.Frames();
-                instructor.Frames();
-            }
-        }
 
         simulator.FillShovel(40);
-        Step(2);
+        ExampleScenes.Step(simulator, instructor, 2);
         Assert.Contains(40f, masses);
         Assert.Equal(new[] { 1 }, Enumerable.Range(0, 7).Where(i => copy.sandMounds[i].activeSelf));
 
         simulator.EmptyShovel(24);
-        Step(2);
+        ExampleScenes.Step(simulator, instructor, 2);
         int emitted = copy.emptying.EmittedParticles;
-        Step(3);
+        ExampleScenes.Step(simulator, instructor, 3);
         Assert.True(copy.emptying.IsEmitting);
         Assert.True(copy.emptying.EmittedParticles >= emitted + 6);
         Assert.Equal(new[] { 0 }, Enumerable.Range(0, 7).Where(i => copy.sandMounds[i].activeSelf));
 
         simulator.EmptyShovel(16);
-        Step(2);
+        ExampleScenes.Step(simulator, instructor, 2);
         Assert.False(copy.emptying.IsEmitting);
         Assert.DoesNotContain(copy.sandMounds, mound => mound.activeSelf);
     }

@@ -64,11 +64,7 @@ public class StartTests
         simulator.Dig(5, 5, 4, 0.2);
         simulator.Frames();
         Station instructor = ExampleScenes.BuildInstructor();
-        for (int i = 0; i < 4; i++)
-        {
-            simulator.Frames();
-            instructor.Frames();
-        }
+        ExampleScenes.Step(simulator, instructor, 4);
 
         Assert.True(Registered(simulator, simulator.OtherVehicle));
         Assert.True(simulator.OtherVehicle.GetComponent<BucketManager>().IsInitialized);
