@@ -62,9 +62,6 @@ namespace VehicleDynamics.AGX
             return Simulation.Instance.Native;
         }
 
-        /// <summary>
-        /// The stand-in bodies carry no mass: nothing to sum up here.
-        /// </summary>
         protected void CalculateMass()
         {
         }
