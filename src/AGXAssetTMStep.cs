@@ -141,7 +141,8 @@ public class AGXAssetTMStep : BaseTrainingManagerStep
             }
         }
         
-        _collisionsService.RegisterDynamicRigidBody(spawned.GetComponent<RigidBody>(), spawned.GetComponent<MultiTag>());
+        if (_collisionsService != null && spawned.GetComponent<RigidBody>())
+            _collisionsService.RegisterDynamicRigidBody(spawned.GetComponent<RigidBody>(), spawned.GetComponent<MultiTag>());
 
     }
 
@@ -176,7 +177,7 @@ public class AGXAssetTMStep : BaseTrainingManagerStep
     {
         foreach (RigidBody rb in spawnedMachines)
         {
-            _collisionsService.DesregisterDynamicRigidBody(rb);
+            _collisionsService?.DesregisterDynamicRigidBody(rb);
         }
 
         spawnedMachines.Clear();

@@ -91,6 +91,7 @@ public class LoadManagerSync : MonoBehaviour
     private INetworkMessageService netService;
     private Mode simMode;
     private float lastSentLoad;
+    private NetworkMessageID loadSyncMessageId;
 
     [Inject]
     private void Resolve(INetworkMessageService networkMessageService, ISimulatorModes simulatorModes)
@@ -99,7 +100,15 @@ public class LoadManagerSync : MonoBehaviour
         simMode = simulatorModes.Mode;
         if (simMode == Mode.Instructor)
         {
-            netService.RegisterClientMessageHandler<LoadSyncNetMessage>(NetMessageType.SHOVEL_LOAD_SYNC, OnLoadSync);
+            loadSyncMessageId = netService.RegisterClientMessageHandler<LoadSyncNetMessage>(NetMessageType.SHOVEL_LOAD_SYNC, OnLoadSync);
+        }
+    }
+
+    private void OnDestroy()
+    {
+        if (loadSyncMessageId != null)
+        {
+            netService.UnRegisterClientMessageHandler(loadSyncMessageId);
         }
     }
 

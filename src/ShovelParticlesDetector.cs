@@ -32,7 +32,7 @@ public class ShovelParticlesDetector : AGXParticlesDetector
                 return;
             }
 
-            particlesInShovel = terrain.GetParticles().size();
+            particlesInShovel = terrain.Native.getToolCollection(nativeShovel).getSoilParticleAggregate().getInnerBodyParticles().Count;
 
             if (prevParticlesInShovel != particlesInShovel)
             {

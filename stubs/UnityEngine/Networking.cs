@@ -53,13 +53,21 @@ namespace UnityEngine.Networking
 
         private readonly Dictionary<short, NetworkMessageDelegate> handlers = new Dictionary<short, NetworkMessageDelegate>();
         private readonly List<NetworkConnection> connectionList = new List<NetworkConnection>();
+        private int listenPort;
 
         public IList<NetworkConnection> connections => connectionList;
 
         public bool Listen(int serverListenPort)
         {
             listening[serverListenPort] = this;
+            listenPort = serverListenPort;
             return true;
+        }
+
+        public void Stop()
+        {
+            listening.Remove(listenPort);
+            connectionList.Clear();
         }
 
         internal NetworkConnection Accept(NetworkConnection clientSide)
@@ -70,12 +78,22 @@ namespace UnityEngine.Networking
             return serverSide;
         }
 
+        // As UNet, a disconnected client leaves its slot empty.
+        internal void Drop(NetworkConnection serverSide)
+        {
+            int slot = connectionList.IndexOf(serverSide);
+            if (slot >= 0)
+            {
+                connectionList[slot] = null;
+            }
+        }
+
         public void RegisterHandler(short msgType, NetworkMessageDelegate handler) => handlers[msgType] = handler;
         public void UnregisterHandler(short msgType) => handlers.Remove(msgType);
 
         public void Update()
         {
-            foreach (NetworkConnection connection in connectionList.ToList())
+            foreach (NetworkConnection connection in connectionList.Where(c => c != null).ToList())
             {
                 NetworkConnection.Dispatch(connection.inbox, handlers);
             }
@@ -86,15 +104,26 @@ namespace UnityEngine.Networking
     {
         private readonly Dictionary<short, NetworkMessageDelegate> handlers = new Dictionary<short, NetworkMessageDelegate>();
 
+        private NetworkServerSimple server;
+
         public NetworkConnection connection { get; private set; }
         public bool isConnected => connection != null;
 
         public void Connect(string serverIp, int serverPort)
         {
-            if (NetworkServerSimple.listening.TryGetValue(serverPort, out NetworkServerSimple server))
+            if (NetworkServerSimple.listening.TryGetValue(serverPort, out server))
             {
                 connection = new NetworkConnection();
                 server.Accept(connection);
+            }
+        }
+
+        public void Disconnect()
+        {
+            if (isConnected)
+            {
+                server.Drop(connection.peer);
+                connection = null;
             }
         }
 

@@ -18,14 +18,14 @@ namespace UnityEngine
             return !ReferenceEquals(o, null);
         }
 
-        public static T[] FindObjectsOfType<T>()
+        public static T[] FindObjectsOfType<T>() where T : Object
         {
             return SceneManager.GetActiveScene().AllObjects()
                 .Where(go => go.activeInHierarchy)
                 .SelectMany(go => go.components.OfType<T>()).ToArray();
         }
 
-        public static T FindObjectOfType<T>()
+        public static T FindObjectOfType<T>() where T : Object
         {
             return FindObjectsOfType<T>().FirstOrDefault();
         }

@@ -74,7 +74,7 @@ namespace TellaDor.Services
 			steps.Add(Container.Instantiate<AGXAssetTMStep>());
 			IExerciseConfiguration exercise = ExerciseConfiguration.Load(FullPath(configuration.GetValue("ExerciseFile")));
 
-			terrainsServices = FindObjectsOfType<IDeformableTerrainsOperationsService>();
+			terrainsServices = FindObjectsOfType<MonoBehaviour>().OfType<IDeformableTerrainsOperationsService>().ToArray();
 			foreach (MonoService service in terrainsServices.OfType<MonoService>())
 			{
 				service.OnServiceReady += readyService => Debug.Log(readyService.ServiceName + " ready");

@@ -56,7 +56,7 @@ namespace TellaDor.Services.DeformableTerrains
         [SerializeField] 
 		private int verticesMaxByteSize = 8000; 
         private bool isSending = false; 
-		private Dictionary<(int, int), float> pendingVertices = new(); 
+		private Dictionary<(int, int, int), float> pendingVertices = new(); 
 		private RigidBody _instructorRb;
 
 		private ParticlesFXManager[] _particlesFXManagers; 
@@ -394,6 +394,8 @@ namespace TellaDor.Services.DeformableTerrains
 				netService.UnRegisterServerMessageHandler(NetMessageType.INSTRUCTOR_VEHICLE_NETID);
 				netService.UnRegisterServerMessageHandler(NetMessageType.DEFORMABLEMESH_INITIALSTATUS);
 				_terrainManager.UnsubscribeFromTerrainUpdates(HandleOnTerrainModified, HandleOnTerrainReset);
+				foreach (AGXParticlesDetector particlesDetector in _vehicleService.MainVehicle.GetComponentsInVehicle<AGXParticlesDetector>())
+					particlesDetector.OnMassVariation -= SendMassVariation;
 
 				if (_instructorRb != null)
 					_collisionsService.DesregisterDynamicRigidBody(_instructorRb);
@@ -479,7 +481,7 @@ namespace TellaDor.Services.DeformableTerrains
         {
 			foreach(TerrainVertex v in modifiedVertices)
             {
-				 pendingVertices[(v.x, v.y)] = v.height;
+				 pendingVertices[(terrainId, v.x, v.y)] = v.height;
             }
 
             if (!isSending)
@@ -491,10 +493,11 @@ namespace TellaDor.Services.DeformableTerrains
             isSending = true;
 
             // Construir la lista de vértices para este envío
-            List<TerrainVertex> verticesToSend = pendingVertices.Select(kv => new TerrainVertex(kv.Key.Item1, kv.Key.Item2, kv.Value)).ToList();
+            List<TerrainVertex> verticesToSend = pendingVertices.Where(kv => kv.Key.Item1 == terrainId).Select(kv => new TerrainVertex(kv.Key.Item2, kv.Key.Item3, kv.Value)).ToList();
 
             // Limpiar cambios acumulados
-            pendingVertices.Clear();
+            foreach (TerrainVertex v in verticesToSend)
+                pendingVertices.Remove((terrainId, v.x, v.y));
 
             // Comprimir en bloque
             byte[] compressed = DeformableTerrainManager.CompressModifiedVertices(verticesToSend);
@@ -511,6 +514,10 @@ namespace TellaDor.Services.DeformableTerrains
             }
 
             isSending = false;
+
+            // Enviar lo acumulado durante la espera
+            if (pendingVertices.Count > 0)
+                StartCoroutine(SendTerrainUpdatesCoroutine(pendingVertices.Keys.First().Item1));
         }
 
         private void SendAGXTerrainStatusMessage(int terrainId, byte[] data)
@@ -537,6 +544,7 @@ namespace TellaDor.Services.DeformableTerrains
 			AGXParticlesDetector[] particlesDetectors    = _vehicleService.MainVehicle.GetComponentsInVehicle<AGXParticlesDetector>();
 			foreach (AGXParticlesDetector particlesDetector in particlesDetectors)
 			{
+				particlesDetector.OnMassVariation -= SendMassVariation;
 				particlesDetector.OnMassVariation += SendMassVariation;
 			}
         }

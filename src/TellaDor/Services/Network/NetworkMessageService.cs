@@ -39,6 +39,12 @@ namespace TellaDor.Services.Network
 			client?.Update();
 		}
 
+		private void OnDestroy()
+		{
+			server?.Stop();
+			client?.Disconnect();
+		}
+
 		public void RegisterServerMessageHandler(NetMessageType type, NetworkMessageDelegate handler)
 		{
 			server?.RegisterHandler((short)type, handler);
@@ -54,7 +60,7 @@ namespace TellaDor.Services.Network
 			server?.RegisterHandler((short)type, netMsg =>
 			{
 				T message = netMsg.ReadMessage<T>();
-				foreach (NetworkConnection connection in server.connections.Where(c => c != netMsg.conn))
+				foreach (NetworkConnection connection in server.connections.Where(c => c != null && c != netMsg.conn))
 				{
 					connection.Send((short)type, message);
 				}
@@ -68,7 +74,7 @@ namespace TellaDor.Services.Network
 
 		public void ServerSendMessageToAll(NetMessageType type, BaseNetMessage message)
 		{
-			foreach (NetworkConnection connection in server?.connections ?? new NetworkConnection[0])
+			foreach (NetworkConnection connection in (server?.connections ?? new NetworkConnection[0]).Where(c => c != null))
 			{
 				connection.Send((short)type, message);
 			}
