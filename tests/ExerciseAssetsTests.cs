@@ -3,7 +3,9 @@ using AGXUnity;
 using TellaDor.Services;
 using TellaDor.Services.Algoryx;
 using UnityEngine;
+using UnityEngine.SceneManagement;
 using Xunit;
+using Zenject;
 
 public class ExerciseAssetsTests
 {
@@ -39,6 +41,23 @@ public class ExerciseAssetsTests
 
         FrameRunner.Close(simulator.Scene);
         Assert.Empty(collisions.DynamicBodies);
+    }
+
+    [Fact]
+    public void WithoutACollisionsServiceTheAssetsAreStillSpawnedAndEnded()
+    {
+        ExampleScenes.RegisterPrefabs();
+        SceneManager.SetActiveScene(SceneManager.CreateScene("assets"));
+        DiContainer container = new DiContainer();
+        container.BindInstance<IGameObjectCreationService>(container.Instantiate<GameObjectCreationService>());
+        TrainingManagerService trainingManager = new TrainingManagerService();
+        container.BindInstance<ITrainingManagerService>(trainingManager);
+        AGXAssetTMStep step = container.Instantiate<AGXAssetTMStep>();
+
+        step.InitializeInScene(TrainingManager.ExerciseConfiguration.Load(System.IO.Path.Combine(System.AppContext.BaseDirectory, "Settings/exercise.json")));
+        step.FinalizeInScene();
+
+        Assert.Equal(3, trainingManager.SmartObjects.Count);
     }
 
     [Fact]

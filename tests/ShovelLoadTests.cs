@@ -27,6 +27,7 @@ public class ShovelLoadTests
         simulator.FillShovel(10);
         simulator.Frames(2);
         simulator.EmptyShovel(4);
+        simulator.Terrain.Native.getSoilSimulationInterface().getGranularBodySystem().createParticle(); // outside the shovel
         simulator.Frames();
         Assert.Equal(new[] { 10f, 6f }, shovelCounts);
         Assert.Equal(new[] { 10f, 6f }, unloadCounts);
@@ -98,7 +99,7 @@ public class ShovelLoadTests
 
         simulator.FillShovel(40);
         ExampleScenes.Step(simulator, instructor, 2);
-        Assert.Contains(40f, masses);
+        Assert.Equal(new[] { 40f }, masses);
         Assert.Equal(new[] { 1 }, Enumerable.Range(0, 7).Where(i => copy.sandMounds[i].activeSelf));
 
         simulator.EmptyShovel(24);

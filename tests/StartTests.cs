@@ -1,9 +1,13 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using AGXUnity.Model;
 using TellaDor.Services.Algoryx;
+using TellaDor.Services.Network;
+using TellaDor.Services.Network.Messages;
 using UnityEngine;
+using UnityEngine.Networking;
 using Xunit;
 
 public class StartTests
@@ -109,6 +113,42 @@ public class StartTests
     }
 
     [Fact]
+    public void TwoTerrainsDugInOneStepAreEachFollowedAfterTheSendInterval()
+    {
+        ExampleScenes.RegisterPrefabs();
+        Station simulator = ExampleScenes.BuildSimulator();
+        Station simulator2 = new Station { Terrain = ExampleScenes.BuildTerrain(2, new Vector3(40, 0, 0)) };
+        simulator.Frames();
+        Station instructor = ExampleScenes.BuildInstructor();
+        Station instructor2 = new Station { Terrain = ExampleScenes.BuildTerrain(2, new Vector3(40, 0, 0)) };
+        ExampleScenes.Step(simulator, instructor, 4);
+
+        simulator.Dig(5, 5, 3, 0.2);
+        simulator2.Dig(20, 20, 3, 0.2);
+        ExampleScenes.Step(simulator, instructor, 8);
+
+        Assert.NotEqual(instructor.Height(27, 27), instructor2.Height(27, 27));
+        Assert.Equal(simulator.Height(27, 27), instructor.Height(27, 27), 6);
+        Assert.Equal(simulator2.Height(12, 12), instructor2.Height(12, 12), 6);
+        Assert.Equal(simulator2.Height(27, 27), instructor2.Height(27, 27), 6);
+    }
+
+    [Fact]
+    public void AnInstructorThatLeavesFreesItsSlotAndTheNextOneGetsTheLoad()
+    {
+        (Station simulator, Station first) = ExampleScenes.BuildConnectedStations();
+        FrameRunner.Close(first.Scene);
+        Assert.Equal(new NetworkConnection[] { null }, ExampleScenes.GetSerialized<NetworkServerSimple>(simulator.Service<INetworkMessageService>(), "server").connections);
+
+        Station second = ExampleScenes.BuildInstructor();
+        ExampleScenes.Step(simulator, second, 4);
+        simulator.FillShovel(40);
+        ExampleScenes.Step(simulator, second, 2);
+
+        Assert.Equal(1, Array.FindIndex(second.Shovel.sandMounds, mound => mound.activeSelf));
+    }
+
+    [Fact]
     public void ReplayAddsTheReplayVehicleShovelsToTheTerrains()
     {
         Station replay = ExampleScenes.BuildReplay();
@@ -135,12 +175,16 @@ public class StartTests
     public void FinalizingUnregistersTheInstructorAndStopsSendingTerrainChanges()
     {
         (Station simulator, Station instructor) = ExampleScenes.BuildConnectedStations();
+        List<float> masses = new List<float>();
+        instructor.Service<INetworkMessageService>().RegisterClientMessageHandler<FloatNetMessage>(NetMessageType.MASS_VARIATION, m => masses.Add(((FloatNetMessage)m).value));
         simulator.TerrainService.FinalizeInScene();
 
         simulator.Dig(10, 12, 4, 0.3);
+        simulator.FillShovel(5);
         simulator.Frames();
         instructor.Frames(2);
 
+        Assert.Empty(masses);
         Assert.False(Registered(simulator, simulator.OtherVehicle));
         Assert.NotEqual(simulator.Height(22, 20), instructor.Height(22, 20));
     }
