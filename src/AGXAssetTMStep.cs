@@ -141,8 +141,8 @@ public class AGXAssetTMStep : BaseTrainingManagerStep
             }
         }
         
-        if (_collisionsService != null && spawned.GetComponent<RigidBody>())
-            _collisionsService.RegisterDynamicRigidBody(spawned.GetComponent<RigidBody>(), spawned.GetComponent<MultiTag>());
+        if (_collisionsService != null && spawned.TryGetComponent(out RigidBody body))
+            _collisionsService.RegisterDynamicRigidBody(body, spawned.GetComponent<MultiTag>());
 
     }
 

@@ -18,6 +18,9 @@ namespace TellaDor.Services.Network
 		private NetworkClient client;
 		private readonly List<NetworkMessageID> clientHandlers = new List<NetworkMessageID>();
 
+		// A client that disconnected leaves an empty slot.
+		private IEnumerable<NetworkConnection> Connections => (server?.connections ?? new NetworkConnection[0]).Where(c => c != null);
+
 		public void Initialize(Mode mode, IConfiguration configuration)
 		{
 			int port = int.Parse(configuration.GetValue("Port"));
@@ -60,7 +63,7 @@ namespace TellaDor.Services.Network
 			server?.RegisterHandler((short)type, netMsg =>
 			{
 				T message = netMsg.ReadMessage<T>();
-				foreach (NetworkConnection connection in server.connections.Where(c => c != null && c != netMsg.conn))
+				foreach (NetworkConnection connection in Connections.Where(c => c != netMsg.conn))
 				{
 					connection.Send((short)type, message);
 				}
@@ -74,7 +77,7 @@ namespace TellaDor.Services.Network
 
 		public void ServerSendMessageToAll(NetMessageType type, BaseNetMessage message)
 		{
-			foreach (NetworkConnection connection in (server?.connections ?? new NetworkConnection[0]).Where(c => c != null))
+			foreach (NetworkConnection connection in Connections)
 			{
 				connection.Send((short)type, message);
 			}
