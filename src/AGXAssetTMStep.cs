@@ -150,7 +150,7 @@ public class AGXAssetTMStep : BaseTrainingManagerStep
     {
         var bucketManager = spawned.GetComponentInChildren<BucketManager>();
         var particlesDetector = spawned.GetComponentInChildren<AGXParticlesDetector>();
-        if ((object)bucketManager != null)
+        if (bucketManager != null)
         {
             bucketManager.InitBucket();
         }

@@ -303,14 +303,14 @@ public class DozerDriveTrain : DriveTrainController, ITracksAGX, IThrotle
         {
             hinge.getMotor1D().setEnable(left > 0);
             hinge.getMotor1D().setSpeed(0);
-            hinge.getMotor1D().setForceRange(new RangeReal( (double)-leftBrakeForce,(double) leftBrakeForce));
+            hinge.getMotor1D().setForceRange(new RangeReal(-leftBrakeForce, leftBrakeForce));
         }
 
         foreach (var hinge in _rightBrakeHinges)
         {
             hinge.getMotor1D().setEnable(right > 0);
             hinge.getMotor1D().setSpeed(0);
-            hinge.getMotor1D().setForceRange(new RangeReal((double)-rightBrakeForce, (double)rightBrakeForce));
+            hinge.getMotor1D().setForceRange(new RangeReal(-rightBrakeForce, rightBrakeForce));
         }
     }
 
@@ -323,7 +323,7 @@ public class DozerDriveTrain : DriveTrainController, ITracksAGX, IThrotle
     
     public override float GetCurrentSpeed()
     {
-        return (float)Mathf.Round(GetSpeedMeterPerSecond() * 3.6f * 10f) / 10f;
+        return Mathf.Round(GetSpeedMeterPerSecond() * 3.6f * 10f) / 10f;
     }
     
     public float GetSpeedMeterPerSecond()
