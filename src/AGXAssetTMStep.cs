@@ -222,8 +222,7 @@ public class AGXAssetTMStep : BaseTrainingManagerStep
         Bounds localBounds = meshFilter.sharedMesh.bounds;
 
         box.HalfExtents = localBounds.extents;
-        Vector3 worldCenter = localBounds.center;
-        Vector3 worldBoxCenter = meshFilter.transform.TransformPoint(worldCenter);
+        Vector3 worldBoxCenter = meshFilter.transform.TransformPoint(localBounds.center);
         Vector3 realLocalCenter = go.transform.InverseTransformPoint(worldBoxCenter);
         agxComponents.transform.SetPositionAndRotation(realLocalCenter, Quaternion.identity);
     }

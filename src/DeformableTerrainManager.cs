@@ -107,9 +107,7 @@ public class DeformableTerrainManager : MonoBehaviour
 
 		Parallel.ForEach(modifiedVertices, modifiedVertex =>
 		{
-			float heightData =
-				modifiedVertex.height;
-			terrainHeights[modifiedVertex.x, modifiedVertex.y] = heightData;
+			terrainHeights[modifiedVertex.x, modifiedVertex.y] = modifiedVertex.height;
 		});
 
 		terrainData.SetHeights(0, 0, terrainHeights);
