@@ -26,14 +26,14 @@ public class MultipleShovelLoad : MonoBehaviour {
 	// Update is called once per frame
 	void Update ()
 	{
-		agxTerrain.Shovel shoventity =shovel.Native;
+		agxTerrain.Shovel nativeShovel = shovel.Native;
 		
 		
-		agxTerrain.TerrainToolCollection my1 = terrain1.Native.getToolCollection(shoventity);
-		p1 = my1.getSoilParticleAggregate().getInnerBodyParticles().Count;
+		agxTerrain.TerrainToolCollection toolCollection1 = terrain1.Native.getToolCollection(nativeShovel);
+		p1 = toolCollection1.getSoilParticleAggregate().getInnerBodyParticles().Count;
 		
-		agxTerrain.TerrainToolCollection my2 = terrain2.Native.getToolCollection(shoventity);
-		p2 = my2.getSoilParticleAggregate().getInnerBodyParticles().Count;
+		agxTerrain.TerrainToolCollection toolCollection2 = terrain2.Native.getToolCollection(nativeShovel);
+		p2 = toolCollection2.getSoilParticleAggregate().getInnerBodyParticles().Count;
 		
 
 		

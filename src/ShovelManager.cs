@@ -344,14 +344,14 @@ public class ShovelManager : BaseVehicleComponent, ILoadManager, ILoad
                 {
                     if (!IsEmptySync())
                     {
-                        var tr = _shovelParameters.emptying.transform.position;
+                        var emptyPosition = _shovelParameters.emptying.transform.position;
                         float randomEmptyPosX = UnityEngine.Random.Range(-bucketHalfWidth, bucketHalfWidth);
                         float randomEmptyPosZ = UnityEngine.Random.Range(-bucketHalfWidth, bucketHalfWidth);
 
-                        tr.x += randomEmptyPosX;
-                        tr.z += randomEmptyPosZ;
+                        emptyPosition.x += randomEmptyPosX;
+                        emptyPosition.z += randomEmptyPosZ;
 
-                        _shovelParameters.emptying.GenerateParticleAt(tr);
+                        _shovelParameters.emptying.GenerateParticleAt(emptyPosition);
                     }
                     else
                         _shovelParameters.emptying.StopParticlesGenaration();

@@ -29,18 +29,18 @@ public class ShovelManagerInitializer : MonoBehaviour
         deformableTerrains[0].GetProperties().setSoilParticleSizeScaling(this.sandParticleScale);
         if (shovelDescriptors.Length > 0 && deformableTerrains[0])
         {
-            foreach (var write in shovelDescriptors)
+            foreach (var shovelDescriptor in shovelDescriptors)
             {
-                if (write.shovels.Length > 0)
+                if (shovelDescriptor.shovels.Length > 0)
                 {
-                    foreach (var shovelParameters in write.shovels)
+                    foreach (var shovelParameters in shovelDescriptor.shovels)
                     {
                         deformableTerrains[0].Add(shovelParameters.deformableTerrainShovel);
                         print("ShovelManagerInitializer: Shovel added " + shovelParameters.deformableTerrainShovel);
                     }
 
-                    write.GetComponentInChildren<ShovelManager>()
-                        .InitializedByService(write.shovels[0], deformableTerrains, false, Mode.Simulation);
+                    shovelDescriptor.GetComponentInChildren<ShovelManager>()
+                        .InitializedByService(shovelDescriptor.shovels[0], deformableTerrains, false, Mode.Simulation);
                 }
                 else
                 {
