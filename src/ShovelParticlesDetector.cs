@@ -28,11 +28,12 @@ public class ShovelParticlesDetector : AGXParticlesDetector
         {
             agxTerrain.Shovel nativeShovel = shovel.Native;
 
-            if (terrain.Native.getToolCollection(nativeShovel) == null) {
+            agxTerrain.TerrainToolCollection toolCollection = terrain.Native.getToolCollection(nativeShovel);
+            if (toolCollection == null) {
                 return;
             }
 
-            particlesInShovel = terrain.Native.getToolCollection(nativeShovel).getSoilParticleAggregate().getInnerBodyParticles().Count;
+            particlesInShovel = toolCollection.getSoilParticleAggregate().getInnerBodyParticles().Count;
 
             if (prevParticlesInShovel != particlesInShovel)
             {
